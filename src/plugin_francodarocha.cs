@@ -42,7 +42,7 @@ namespace plugins
         {
             Log.WriteLine("plugin_francodarocha BeltaroEnviarLoteRps v2 10/05/2017");
             string psPrestadorCnpj = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item.Trim();
-            if (!Directory.Exists(url + @"\Linx_Retorno_" + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\Linx_Retorno_" + psPrestadorCnpj);
+            if (!Directory.Exists(url + @"\" + DIR_RETORNO + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\" + DIR_RETORNO + psPrestadorCnpj);
 
             string arq = url + @"\" + envio.Arquivo.Trim();
             if (!envio.Arquivo.Contains("."))
@@ -72,7 +72,7 @@ namespace plugins
             Log.WriteLine("Diretorio de Retorno: Beltaro_Retorno_" + psPrestadorCnpj);
             Log.WriteLine("envio.Arquivo:" + envio.Arquivo);
             Log.WriteLine("Protocolo:" + envio.ConsultarLoteRpsEnvio.Protocolo);
-            if (!Directory.Exists(url + @"\Linx_Retorno_" + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\Linx_Retorno_" + psPrestadorCnpj);
+            if (!Directory.Exists(url + @"\" + DIR_RETORNO + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\" + DIR_RETORNO + psPrestadorCnpj);
             string[] arquivos = null;
             string d = envio.Arquivo;
             arquivos = retornaArquivos(d);
@@ -92,7 +92,7 @@ namespace plugins
                 {
                     for (int i = 0; i < arquivos.Length; i++)
                     {
-                        if (!File.Exists(url + @"\Linx_Retorno_" + psPrestadorCnpj + @"\" + arquivos[i]))
+                        if (!File.Exists(url + @"\" + DIR_RETORNO + psPrestadorCnpj + @"\" + arquivos[i]))
                         {
                             Log.WriteLine("Arquivo " + arquivos[i] + ", não encontrado!");
                             retornoConsultarLoteErro(0, 0, "", arquivos[i], DIR_RETORNO + psPrestadorCnpj, ref mensagemRetorno);
@@ -103,7 +103,7 @@ namespace plugins
                             XmlDocument doc = new XmlDocument();
                             doc.XmlResolver = null;
                             XmlDocument doc2 = doc;
-                            doc2.Load(url + @"\Linx_Retorno_" + psPrestadorCnpj + @"\" + arquivos[i]);
+                            doc2.Load(url + @"\" + DIR_RETORNO + psPrestadorCnpj + @"\" + arquivos[i]);
                             XmlNodeList list = doc.GetElementsByTagName("NOTA_FISCAL", "*");
                             for (int j = 0; j < list.Count; j++)
                             {

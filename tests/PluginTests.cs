@@ -27,8 +27,11 @@ namespace tests
             return File.ReadAllLines(Path.Combine(pasta, "lote_0001.txt")).Where(l => l[0] == registro).ToArray();
         }
 
+        // o arquivo de retorno vai para a pasta que as mensagens do plug-in nomeiam
         private string Consultar(string protocolo, string arquivo)
         {
+            Directory.CreateDirectory(Path.Combine(pasta, "Beltaro_Retorno_" + CNPJ));
+            File.Copy(Amostra("retorno.xml"), Path.Combine(pasta, "Beltaro_Retorno_" + CNPJ, "retorno.xml"));
             BeltaroConsultarLoteRpsEnvio consulta = example.Program.Ler<BeltaroConsultarLoteRpsEnvio>(Amostra("consulta.xml"));
             consulta.ConsultarLoteRpsEnvio.Protocolo = protocolo;
             consulta.Arquivo = arquivo;
@@ -44,7 +47,7 @@ namespace tests
             plugin.BeltaroEnviarLoteRps(example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml")), pasta, null, ref resposta);
 
             Assert.Contains("<Codigo>00</Codigo><Mensagem>Arquivo " + pasta + @"\lote_0001.txt gerado com sucesso", resposta);
-            Assert.True(Directory.Exists(Path.Combine(pasta, "Linx_Retorno_" + CNPJ)));
+            Assert.True(Directory.Exists(Path.Combine(pasta, "Beltaro_Retorno_" + CNPJ)));
             string[] linhas = File.ReadAllLines(Path.Combine(pasta, "lote_0001.txt"));
             Assert.Equal("012212129", string.Concat(linhas.Select(l => l[0])));
             Assert.StartsWith("01" + CNPJ + "0012345602", linhas[0]);
@@ -97,9 +100,6 @@ namespace tests
         [InlineData("faltando.xml|retorno")]
         public void ConsultarLoteRps_EncontraORpsNoArquivoDeRetorno(string arquivo)
         {
-            Directory.CreateDirectory(Path.Combine(pasta, "Linx_Retorno_" + CNPJ));
-            File.Copy(Amostra("retorno.xml"), Path.Combine(pasta, "Linx_Retorno_" + CNPJ, "retorno.xml"));
-
             string resposta = Consultar("U.101", arquivo);
 
             Assert.Contains("<Situacao>4</Situacao>", resposta);
@@ -114,9 +114,6 @@ namespace tests
         [InlineData("U.999", "retorno", "O RPS de número 999, não foi encontrado nos arquivos informados!")]
         public void ConsultarLoteRps_RespondeE99(string protocolo, string arquivo, string mensagem)
         {
-            Directory.CreateDirectory(Path.Combine(pasta, "Linx_Retorno_" + CNPJ));
-            File.Copy(Amostra("retorno.xml"), Path.Combine(pasta, "Linx_Retorno_" + CNPJ, "retorno.xml"));
-
             string resposta = Consultar(protocolo, arquivo);
 
             Assert.Contains("<Situacao>2</Situacao>", resposta);
