@@ -20,6 +20,8 @@ namespace tests
 
         private static string Amostra(string nome) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "amostras", nome); }
 
+        private static BeltaroEnviarLoteRpsEnvio Lote() { return example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml")); }
+
         private string[] Enviar(BeltaroEnviarLoteRpsEnvio envio, char registro)
         {
             string resposta = "";
@@ -44,7 +46,7 @@ namespace tests
         public void EnviarLoteRps_GravaOArquivoDoLoteNaPastaEResponde()
         {
             string resposta = "";
-            plugin.BeltaroEnviarLoteRps(example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml")), pasta, null, ref resposta);
+            plugin.BeltaroEnviarLoteRps(Lote(), pasta, null, ref resposta);
 
             Assert.Contains("<Codigo>00</Codigo><Mensagem>Arquivo " + pasta + @"\lote_0001.txt gerado com sucesso", resposta);
             Assert.True(Directory.Exists(Path.Combine(pasta, "Beltaro_Retorno_" + CNPJ)));
@@ -56,7 +58,7 @@ namespace tests
         [Fact]
         public void EnviarLoteRps_ArquivoComExtensaoMantemAExtensao()
         {
-            BeltaroEnviarLoteRpsEnvio envio = example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml"));
+            BeltaroEnviarLoteRpsEnvio envio = Lote();
             envio.Arquivo = "lote.rem";
             string resposta = "";
             plugin.BeltaroEnviarLoteRps(envio, pasta, null, ref resposta);
@@ -67,7 +69,7 @@ namespace tests
         [Fact]
         public void EnviarLoteRps_CodigoDeOperacaoPeloLocalDoServicoEDoTomador()
         {
-            BeltaroEnviarLoteRpsEnvio envio = example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml"));
+            BeltaroEnviarLoteRpsEnvio envio = Lote();
             string[] rps = Enviar(envio, '1');
             Assert.Equal("511", rps[0].Substring(32, 3));
             Assert.Equal("11222333000181", rps[0].Substring(37, 14));
@@ -82,7 +84,7 @@ namespace tests
         [Fact]
         public void EnviarLoteRps_ItemComDescontoSaiComoQuantidadeUmPeloValorLiquido()
         {
-            string[] itens = Enviar(example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml")), '2');
+            string[] itens = Enviar(Lote(), '2');
             // quantidade, valor unitario e valor total: 2 x 400,00 com 100,00 de desconto, e 3 x 100,00 sem desconto
             Assert.Equal("00000000010000" + "UN" + "00000007000000" + "00000000070000", itens[0].Substring(17, 44));
             Assert.Equal("00000000030000" + "UN" + "00000001000000" + "00000000030000", itens[3].Substring(17, 44));
@@ -91,7 +93,7 @@ namespace tests
         [Fact]
         public void EnviarLoteRps_Registro9TotalizaOLote()
         {
-            string registro9 = Enviar(example.Program.Ler<BeltaroEnviarLoteRpsEnvio>(Amostra("envio.xml")), '9').Single();
+            string registro9 = Enviar(Lote(), '9').Single();
             Assert.Equal("9" + "0003" + "00000000170000" + "00000000005000" + "00000000004300", registro9.TrimEnd());
         }
 
