@@ -49,10 +49,12 @@ namespace plugins
                 arq += ".txt";
             Log.WriteLine("Caminho com arquivo = " + arq);
 
-            StreamWriter txt = new System.IO.StreamWriter(arq);
-            Registro0(txt, envio);
-            Registro1(txt, envio);
-            txt.Close();
+            using (StreamWriter txt = new System.IO.StreamWriter(arq))
+            {
+                Registro0(txt, envio);
+                Registro1(txt, envio);
+                txt.Close();
+            }
             resposta = @"<EnviarLoteRpsResposta xmlns=""http://www.abrasf.org.br/nfse.xsd""><ListaMensagemRetorno><MensagemRetorno><Codigo>00</Codigo><Mensagem>Arquivo " + arq + " gerado com sucesso</Mensagem></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
         }
 
@@ -394,12 +396,14 @@ namespace plugins
                 if (municipioTomador == municipioPrestador)
                     inscricaoMunicipalTomador = inf.Tomador.IdentificacaoTomador.InscricaoMunicipal;
 
+                tcComplementoRps complementoRps = new tcComplementoRps();
                 for (int j = 0; j < envio.ComplementoRps.Length; j++)
                 {
                     tcIdentificacaoRps idComplemento = envio.ComplementoRps[j].IdentificacaoRps;
                     if (idComplemento.Numero.Equals(idRps.Numero) && idComplemento.Serie.Equals(idRps.Serie) && idComplemento.Tipo.Equals(idRps.Tipo))
-                        nomeMunicipioTomador = envio.ComplementoRps[j].NomeMunicipioTomador;
+                        complementoRps = envio.ComplementoRps[j];
                 }
+                nomeMunicipioTomador = complementoRps.NomeMunicipioTomador;
 
                 int codigoOperacao = 0;
                 sbyte exigibilidadeIss = inf.Servico.ExigibilidadeISS;
@@ -453,7 +457,7 @@ namespace plugins
                     + alfa(inf.Tomador.Endereco.Cep, 8)
                     + alfa(inf.Tomador.Endereco.Endereco + complementoEndereco, 100)
                     + alfa(inf.Tomador.Endereco.Bairro, 50)
-                    + alfa(envio.ComplementoRps[i].NomeMunicipioTomador, 60)
+                    + alfa(nomeMunicipioTomador, 60)
                     + alfa(inf.Tomador.Endereco.Uf, 2)
                     + alfa(inf.Tomador.Endereco.Endereco + complementoEndereco, 100)
                     + alfa(inf.Tomador.Contato.Email, 80)
@@ -471,10 +475,10 @@ namespace plugins
                     + valor(valores.ValorCsll, "valor")
                     + num(inf.Rps.IdentificacaoRps.Numero, 8)
                     + alfa("S", 1)
-                    + alfa(envio.ComplementoRps[i].Observacao, 255)
+                    + alfa(complementoRps.Observacao, 255)
                     + data(inf.Rps.DataEmissao)
                     + alfa(tipoTomador, 1)
-                    + alfa(envio.ComplementoRps[i].InscricaoEstadualTomador, 20)
+                    + alfa(complementoRps.InscricaoEstadualTomador, 20)
                     + alfa("", 132));
 
                 int item = 0;

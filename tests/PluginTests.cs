@@ -82,6 +82,20 @@ namespace tests
         }
 
         [Fact]
+        public void EnviarLoteRps_ComplementoDeCadaRpsPelaIdentificacaoNaoPelaPosicao()
+        {
+            string[] rps = Enviar(Lote(), '1');
+            BeltaroEnviarLoteRpsEnvio envio = Lote();
+            Array.Reverse(envio.ComplementoRps);
+            Assert.Equal(rps, Enviar(envio, '1'));
+
+            envio.ComplementoRps = envio.ComplementoRps.Skip(1).ToArray(); // sem o complemento do RPS 103
+            string[] semComplemento = Enviar(envio, '1');
+            Assert.Equal(rps.Take(2), semComplemento.Take(2));
+            Assert.DoesNotContain("New York", semComplemento[2]);
+        }
+
+        [Fact]
         public void EnviarLoteRps_ItemComDescontoSaiComoQuantidadeUmPeloValorLiquido()
         {
             string[] itens = Enviar(Lote(), '2');
