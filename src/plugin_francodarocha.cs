@@ -75,9 +75,7 @@ namespace plugins
             Log.WriteLine("envio.Arquivo:" + envio.Arquivo);
             Log.WriteLine("Protocolo:" + envio.ConsultarLoteRpsEnvio.Protocolo);
             if (!Directory.Exists(url + @"\" + DIR_RETORNO + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\" + DIR_RETORNO + psPrestadorCnpj);
-            string[] arquivos = null;
-            string d = envio.Arquivo;
-            arquivos = retornaArquivos(d);
+            string[] arquivos = retornaArquivos(envio.Arquivo);
             string[] aux = envio.ConsultarLoteRpsEnvio.Protocolo == null ? new string[0] : envio.ConsultarLoteRpsEnvio.Protocolo.Split('.');
             string NumeroNFse = "";
             string CodigoVerificacao = "";
@@ -104,8 +102,7 @@ namespace plugins
                             Log.WriteLine("Arquivo " + arquivos[i] + ", encontrado com sucesso !");
                             XmlDocument doc = new XmlDocument();
                             doc.XmlResolver = null;
-                            XmlDocument doc2 = doc;
-                            doc2.Load(url + @"\" + DIR_RETORNO + psPrestadorCnpj + @"\" + arquivos[i]);
+                            doc.Load(url + @"\" + DIR_RETORNO + psPrestadorCnpj + @"\" + arquivos[i]);
                             XmlNodeList list = doc.GetElementsByTagName("NOTA_FISCAL", "*");
                             for (int j = 0; j < list.Count; j++)
                             {
