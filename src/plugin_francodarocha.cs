@@ -40,7 +40,7 @@ namespace plugins
 
         public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_francodarocha BeltaroEnviarLoteRps v2 10/05/2017");
+            Log.WriteLine("plugin_francodarocha BeltaroEnviarLoteRps " + VERSAO);
             string psPrestadorCnpj = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item.Trim();
             if (!Directory.Exists(url + @"\" + DIR_RETORNO + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\" + DIR_RETORNO + psPrestadorCnpj);
 
@@ -60,18 +60,18 @@ namespace plugins
 
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
-            Log.WriteLine("plugin_francodarocha BeltaroEnviarLoteRpsSincrono v2 10/05/2017");
+            Log.WriteLine("plugin_francodarocha BeltaroEnviarLoteRpsSincrono " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
         public void BeltaroConsultarLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_francodarocha BeltaroConsultarLoteRps v2 10/05/2017");
+            Log.WriteLine("plugin_francodarocha BeltaroConsultarLoteRps " + VERSAO);
 
             string psPrestadorCnpj = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item.Trim();
             string mensagemRetorno = "";
             bool arquivoNotaEncontrado = false;
-            Log.WriteLine("Diretorio de Retorno: Beltaro_Retorno_" + psPrestadorCnpj);
+            Log.WriteLine("Diretorio de Retorno: " + DIR_RETORNO + psPrestadorCnpj);
             Log.WriteLine("envio.Arquivo:" + envio.Arquivo);
             Log.WriteLine("Protocolo:" + envio.ConsultarLoteRpsEnvio.Protocolo);
             if (!Directory.Exists(url + @"\" + DIR_RETORNO + psPrestadorCnpj)) Directory.CreateDirectory(url + @"\" + DIR_RETORNO + psPrestadorCnpj);
@@ -146,19 +146,19 @@ namespace plugins
 
         public void BeltaroConsultarNfseRps(BeltaroConsultarNfseRpsEnvio envio, String url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_francodarocha BeltaroConsultarNfseRps v2 10/05/2017");
+            Log.WriteLine("plugin_francodarocha BeltaroConsultarNfseRps " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("ConsultarNfseRps");
         }
 
         public void BeltaroConsultarNfse(BeltaroConsultarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_francodarocha BeltaroConsultarNfse v2 10/05/2017");
+            Log.WriteLine("plugin_francodarocha BeltaroConsultarNfse " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("ConsultarNfse");
         }
 
         public void BeltaroCancelarNfse(BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {
-            Log.WriteLine("plugin_francodarocha BeltaroCancelarNfse v2 10/05/2017");
+            Log.WriteLine("plugin_francodarocha BeltaroCancelarNfse " + VERSAO);
             resposta = Rotinas.OperacaoNaoImplementada("CancelarNfse");
         }
 
@@ -283,7 +283,7 @@ namespace plugins
         private string DiretorioRetorno(string psPrestadorCnpj)
         {
             if (psPrestadorCnpj == "")
-                Log.WriteLine("ERRO: diretório padrão de retorno não encontrado: Beltaro_Retorno_<cnpj do prestador>.");
+                Log.WriteLine("ERRO: diretório padrão de retorno não encontrado: " + DIR_RETORNO + "<cnpj do prestador>.");
             return DIR_RETORNO + psPrestadorCnpj;
         }
 
@@ -345,7 +345,7 @@ namespace plugins
 
         private void Registro0(StreamWriter txt, BeltaroEnviarLoteRpsEnvio envio)
         {
-            Log.WriteLine("plugin_vlc BeltaroEnviarLoteRps v2 10/05/2017 | Registro 0");
+            Log.WriteLine("plugin_vlc BeltaroEnviarLoteRps " + VERSAO + " | Registro 0");
             DateTime dataInicial = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao;
             DateTime dataFinal = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.DataEmissao;
             for (int i = 0; i < envio.EnviarLoteRpsEnvio.LoteRps.ListaRps.Length; i++)
@@ -365,7 +365,7 @@ namespace plugins
 
         private void Registro1(StreamWriter txt, BeltaroEnviarLoteRpsEnvio envio)
         {
-            Log.WriteLine("plugin_vlc BeltaroEnviarLoteRps v2 10/05/2017 | Registro 1");
+            Log.WriteLine("plugin_vlc BeltaroEnviarLoteRps " + VERSAO + " | Registro 1");
             string nomeMunicipioTomador = "";
             tcLoteRps lote = envio.EnviarLoteRpsEnvio.LoteRps;
             int sequencial = 0;
